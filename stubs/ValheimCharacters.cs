@@ -72,10 +72,12 @@ public class Character : MonoBehaviour
         SpendRunStamina(dt, running);
         float speed = m_swimming ? m_swimSpeed : m_walk ? m_walkSpeed : running ? m_runSpeed : m_speed;
         Vector3 next = pos + dir * (speed * dt);
-        if (dir != Vector3.zero && !Blocked(pos, next)) { pos.x = next.x; pos.z = next.z; }
-
-        float floor = Floor(pos);
+        // A swimmer pulls himself up onto anything a step above the surface.
         float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : float.MinValue;
+        float reach = StepHeight + (m_swimming ? water - pos.y : 0f);
+        if (dir != Vector3.zero && !Blocked(pos, next, reach)) { pos.x = next.x; pos.z = next.z; }
+
+        float floor = Floor(pos, reach);
         m_swimming = water - floor > m_swimDepth;
         if (m_swimming)
         {
@@ -99,21 +101,21 @@ public class Character : MonoBehaviour
         transform.position = pos;
     }
 
-    // A box that the body would newly run into, taller than a step and not overhead.
-    private static bool Blocked(Vector3 pos, Vector3 next)
+    // A box that the body would newly run into, taller than it reaches and not overhead.
+    private static bool Blocked(Vector3 pos, Vector3 next, float reach)
     {
         foreach (BoxCollider box in Physics.Boxes(~0))
-            if (box.max.y > pos.y + StepHeight && box.min.y < pos.y + Height && box.Covers(next.x, next.z, Radius) && !box.Covers(pos.x, pos.z, Radius))
+            if (box.max.y > pos.y + reach && box.min.y < pos.y + Height && box.Covers(next.x, next.z, Radius) && !box.Covers(pos.x, pos.z, Radius))
                 return true;
         return false;
     }
 
-    // The highest top under the feet that a step reaches; far below where there is nothing.
-    private static float Floor(Vector3 pos)
+    // The highest top under the feet that they reach; far below where there is nothing.
+    private static float Floor(Vector3 pos, float reach)
     {
         float floor = -1000f;
         foreach (BoxCollider box in Physics.Boxes(~0))
-            if (box.Covers(pos.x, pos.z) && box.max.y <= pos.y + StepHeight && box.max.y > floor) floor = box.max.y;
+            if (box.Covers(pos.x, pos.z) && box.max.y <= pos.y + reach && box.max.y > floor) floor = box.max.y;
         return floor;
     }
 }

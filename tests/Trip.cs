@@ -18,7 +18,7 @@ namespace OdinsStaggerHome.Tests
         private readonly TextWriter _stdout = System.Console.Out;
         protected readonly StringWriter Log = new StringWriter();
         protected readonly PlayerProfile Profile = new PlayerProfile("wanderer");
-        protected readonly GameObject Game = new GameObject("Game");
+        protected readonly GameObject Game, Ground;
         protected readonly Player Me;
         protected readonly Plugin Plugin;
 
@@ -26,7 +26,8 @@ namespace OdinsStaggerHome.Tests
         {
             Engine.Reset();
             System.Console.SetOut(Log);
-            Engine.AddBox("terrain", new Vector3(-100f, 0f, -100f), new Vector3(100f, 32f, 100f));
+            Ground = Engine.AddBox("terrain", new Vector3(-100f, 0f, -100f), new Vector3(100f, 32f, 100f));
+            Game = new GameObject("Game");
             Profile.SetCustomSpawnPoint(new Vector3(60f, 32f, 0f));
             Game.AddComponent<Game>().m_playerProfile = Profile;
             Game.AddComponent<ZNet>().m_worldName = "Midgard";
