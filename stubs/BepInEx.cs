@@ -33,16 +33,14 @@ namespace BepInEx
     /// <summary>A plugin registers itself in Chainloader.PluginInfos under its GUID when the host creates it.</summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         protected Logging.ManualLogSource Logger { get; }
         public Configuration.ConfigFile Config { get; } = new Configuration.ConfigFile();
 
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
             Logger = new Logging.ManualLogSource(metadata.Name);
-            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = Info;
+            Bootstrap.Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = this };
         }
     }
 }
@@ -104,8 +102,7 @@ namespace BepInEx.Configuration
     {
         private T _value;
         public ConfigDescription Description { get; }
-        public T DefaultValue { get; }
-        internal ConfigEntry(T defaultValue, ConfigDescription description) { Description = description; DefaultValue = defaultValue; Value = defaultValue; }
+        internal ConfigEntry(T defaultValue, ConfigDescription description) { Description = description; Value = defaultValue; }
 
         public T Value
         {

@@ -81,7 +81,7 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-public enum LiquidType { Water = 0, Tar = 1, All = 10 }
+public enum LiquidType { All = 10 }
 
 public static class Floating
 {
@@ -92,7 +92,7 @@ public static class Floating
 
 public class Pathfinding : MonoBehaviour
 {
-    public enum AgentType { Humanoid = 1, HumanoidNoSwim = 5, HumanoidAvoidWater = 6 }
+    public enum AgentType { Humanoid = 1, HumanoidAvoidWater = 6 }
 
     public static Pathfinding instance { get; private set; }
 
