@@ -145,7 +145,7 @@ public class Player : Character
     public bool IsTargeted()
     {
         foreach (Character c in GetAllCharacters())
-            if (!c.IsDead() && c.GetBaseAI() != null && c.GetBaseAI().m_targetCreature == this) return true;
+            if (!c.IsDead() && c.GetBaseAI()?.m_targetCreature == this) return true;
         return false;
     }
 

@@ -7,12 +7,16 @@ using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+/// <summary>The game's one instance of each of its managers, set when it wakes.</summary>
+public class Singleton<T> : MonoBehaviour where T : Singleton<T>
 {
-    public static Game instance { get; private set; }
-    public PlayerProfile m_playerProfile;
+    public static T instance { get; private set; }
+    protected virtual void Awake() => instance = (T)this;
+}
 
-    private void Awake() => instance = this;
+public class Game : Singleton<Game>
+{
+    public PlayerProfile m_playerProfile;
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
@@ -48,26 +52,20 @@ public class PlayerProfile
     public void SetHomePoint(Vector3 point) => m_homePoint = point;
 }
 
-public class ZNet : MonoBehaviour
+public class ZNet : Singleton<ZNet>
 {
-    public static ZNet instance { get; private set; }
     public string m_worldName = "";
     public long m_worldUID;
-
-    private void Awake() => instance = this;
 
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUID;
 }
 
-public class ZoneSystem : MonoBehaviour
+public class ZoneSystem : Singleton<ZoneSystem>
 {
-    public static ZoneSystem instance { get; private set; }
     public float m_waterLevel = 30f;
     public readonly Dictionary<string, Vector3> m_locationIcons = new Dictionary<string, Vector3>();
     private static readonly int TerrainMask = LayerMask.GetMask("terrain");
-
-    private void Awake() => instance = this;
 
     public bool GetLocationIcon(string name, out Vector3 pos) => m_locationIcons.TryGetValue(name, out pos);
 
@@ -90,13 +88,10 @@ public static class Floating
         ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -10000f;
 }
 
-public class Pathfinding : MonoBehaviour
+public class Pathfinding : Singleton<Pathfinding>
 {
     public enum AgentType { Humanoid = 1, HumanoidAvoidWater = 6 }
 
-    public static Pathfinding instance { get; private set; }
-
-    private void Awake() => instance = this;
 
     /// <summary>A straight leg to the ground at the goal; none where the goal has no ground, or (for agents that
     /// avoid water) where that ground lies under the sea.</summary>
@@ -112,27 +107,23 @@ public class Pathfinding : MonoBehaviour
     }
 }
 
-public class Hud : MonoBehaviour
+public class Hud : Singleton<Hud>
 {
-    public static Hud instance { get; private set; }
     public bool m_userHidden; // F3
-
-    private void Awake() => instance = this;
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
     // The HUD steps aside while a menu is open.
     public bool IsVisible() => !Menu.IsVisible();
 }
 
-public class MessageHud : MonoBehaviour
+public class MessageHud : Singleton<MessageHud>
 {
-    public static MessageHud instance { get; private set; }
     public TMP_Text m_messageCenterText;
 
     /// <summary>The centre message text, in the game's font.</summary>
-    private void Awake()
+    protected override void Awake()
     {
-        instance = this;
+        base.Awake();
         GameObject go = new GameObject("MessageCenter", typeof(RectTransform));
         go.transform.SetParent(transform, false);
         m_messageCenterText = go.AddComponent<TextMeshProUGUI>();
@@ -141,51 +132,39 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-public class Menu : MonoBehaviour
+public class Menu : Singleton<Menu>
 {
-    public static Menu instance { get; private set; }
     public bool m_visible;
-    private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class Chat : MonoBehaviour
+public class Chat : Singleton<Chat>
 {
-    public static Chat instance { get; private set; }
     public bool m_hasFocus;
-    private void Awake() => instance = this;
     public bool HasFocus() => m_hasFocus;
 }
 
-public class Console : MonoBehaviour
+public class Console : Singleton<Console>
 {
-    public static Console instance { get; private set; }
     public bool m_visible;
-    private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class TextInput : MonoBehaviour
+public class TextInput : Singleton<TextInput>
 {
-    public static TextInput instance { get; private set; }
     public bool m_visible;
-    private void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public class Minimap : MonoBehaviour
+public class Minimap : Singleton<Minimap>
 {
-    public static Minimap instance { get; private set; }
     public bool m_textInput; // naming a map pin
-    private void Awake() => instance = this;
     public static bool InTextInput() => instance != null && instance.m_textInput;
 }
 
-public class GameCamera : MonoBehaviour
+public class GameCamera : Singleton<GameCamera>
 {
-    public static GameCamera instance { get; private set; }
     public bool m_freeFly;
-    private void Awake() => instance = this;
     public static bool InFreeFly() => instance != null && instance.m_freeFly;
 }
 
