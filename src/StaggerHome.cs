@@ -304,7 +304,7 @@ internal sealed class StaggerHome : MonoBehaviour {
 
         // Thread routes. The closer of the thread's start and home wins when CloserHomeWins is on.
         if (threadRoute != ThreadOff) {
-            if (Route.Thread(start, threadRoute == FollowTrail ? 60f : 450f, _trail, out string whyNot)) {
+            if (Route.Thread(start, threadRoute == FollowTrail ? Route.JoinTrail : Route.JoinStart, _trail, out string whyNot)) {
                 Vector3 fix = _trail[_trail.Count - 1];
                 if (home && Plugin.CloserHomeWins.Value && Horizontal(spot - start).magnitude < Horizontal(fix - start).magnitude) {
                     Note(string.Format("Thread start {0:0} m away, {1} {2:0} m: the closer one wins (CloserHomeWins). {3}.", Horizontal(fix - start).magnitude, name, Horizontal(spot - start).magnitude, whyNot));
