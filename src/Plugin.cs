@@ -99,16 +99,16 @@ namespace OdinsStaggerHome
             Destination  = Config.Bind("General", "Destination", Route.Bed, new ConfigDescription(
                 "Where home is. Bed: the bed you last slept in (falls back to LastSpawn if you have none). LastSpawn: where you last spawned, bed or world start. WorldStart: the stones where you first arrived.",
                 new AcceptableValueList<string>(Route.Bed, Route.LastSpawn, Route.WorldStart)));
-            ThreadRoute  = Config.Bind("General", "ThreadRoute", "StartPoint", new ConfigDescription(
+            ThreadRoute  = Config.Bind("General", "ThreadRoute", StaggerHome.StartPoint, new ConfigDescription(
                 "With Odin's Thread installed. StartPoint: head for where the current stretch of your trail began (your last login, respawn or portal), by the most direct route the ground allows, not along the trail. FollowTrail: walk the trail itself back, step by step (gives up on the trail and goes direct if it gets stuck). Off: ignore Thread and use Destination.",
-                new AcceptableValueList<string>("StartPoint", "FollowTrail", "Off")));
+                new AcceptableValueList<string>(StaggerHome.StartPoint, StaggerHome.FollowTrail, StaggerHome.ThreadOff)));
             CloserHomeWins = Config.Bind("General", "CloserHomeWins", true,
                 "With ThreadRoute = StartPoint or FollowTrail: if Destination (your bed, say) is closer than the start of your thread, go there instead. Off = always the thread start when there is one.");
             DrunkCamWhileWalking = Config.Bind("General", "DrunkCamWhileWalking", true,
                 "With Odin's Drunk Cam installed, the camera sways while Odin walks you home, mead or no mead. Never while Drunk Cam's own Enabled is off (its motion-sickness switch, F4): that always wins. Off = no sway from this mod.");
-            Gait         = Config.Bind("Walking", "Gait", "Mix", new ConfigDescription(
+            Gait         = Config.Bind("Walking", "Gait", StaggerHome.Mix, new ConfigDescription(
                 "How you go. Walk: slow and steady, no stamina. Run: runs, and drops to a jog when stamina runs out, as usual. Mix: runs until stamina is low (MixRestBelow), then walks until it's full again.",
-                new AcceptableValueList<string>("Walk", "Run", "Mix")));
+                new AcceptableValueList<string>(StaggerHome.Walk, StaggerHome.Run, StaggerHome.Mix)));
             MixRestBelow = Config.Bind("Walking", "MixRestBelow", 0.25f, new ConfigDescription(
                 "Mix only: start walking when stamina falls below this share of your maximum, 0.05 to 0.9. Running starts again when it's full.",
                 new AcceptableValueRange<float>(0.05f, 0.9f)));
@@ -117,9 +117,9 @@ namespace OdinsStaggerHome
                 new AcceptableValueRange<float>(20f, 40f)));
             JumpObstacles = Config.Bind("Walking", "JumpObstacles", true,
                 "Jump over knee-high things in the way (a log, a low wall, a rock step). Off = walk round everything.");
-            OnDanger     = Config.Bind("Walking", "OnDanger", "KeepWalking", new ConfigDescription(
+            OnDanger     = Config.Bind("Walking", "OnDanger", StaggerHome.KeepWalking, new ConfigDescription(
                 "What happens when you're hit, or an enemy within EnemyRadius notices you. KeepWalking: Odin remarks on it and keeps walking you home. HandBack: you stop and get control back at once. Your own keys, death, teleporting, sitting or taking the helm always stop the walk.",
-                new AcceptableValueList<string>("KeepWalking", "HandBack")));
+                new AcceptableValueList<string>(StaggerHome.KeepWalking, StaggerHome.HandBack)));
             EnemyRadius   = Config.Bind("Walking", "EnemyRadius", 25f, new ConfigDescription(
                 "How close, in metres, an enemy that has noticed you has to be to count as danger (see OnDanger), 0 to 60. 0 = ignore enemies; being hit still counts.",
                 new AcceptableValueRange<float>(0f, 60f)));
