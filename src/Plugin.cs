@@ -69,7 +69,7 @@ namespace OdinsStaggerHome
         public const string Name = "Odin's Stagger Home";
         public const string Version = "0.1.0";
 
-        internal static new ManualLogSource Log;
+        internal static ManualLogSource Log;
         internal static Harmony Patcher;
 
         internal static ConfigEntry<bool>    Enabled;
